@@ -12,7 +12,8 @@ namespace ImageBanUploader.Services;
 
 public class ApiClient
 {
-    private const string BaseUrl = "https://api.imageban.ru/v1";
+    /// <summary>Адрес API; переменная окружения IMAGEBAN_API_URL заменяет его (например, на локальную замену API).</summary>
+    private static readonly string BaseUrl = Environment.GetEnvironmentVariable("IMAGEBAN_API_URL") ?? "https://api.imageban.ru/v1";
     private const int HttpTimeoutSeconds = 180;
     private readonly HttpClient _httpClient;
 
@@ -41,7 +42,7 @@ public class ApiClient
             using var form = new MultipartFormDataContent();
             form.Add(new StringContent(secretKey), "secret_key");
 
-            var response = await _httpClient.PostAsync("https://api.imageban.ru/v1/check-api", form, cancellationToken);
+            var response = await _httpClient.PostAsync(BaseUrl + "/check-api", form, cancellationToken);
             var responseContent = await response.Content.ReadAsStringAsync(cancellationToken);
 
             if (!response.IsSuccessStatusCode)
@@ -89,7 +90,7 @@ public class ApiClient
     {
         try
         {
-            var url = "https://api.imageban.ru/v1/account/me/profile";
+            var url = BaseUrl + "/account/me/profile";
             using var request = new HttpRequestMessage(HttpMethod.Get, url);
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", secretKey);
 
@@ -386,7 +387,7 @@ public class ApiClient
     {
         try
         {
-            const string url = "https://api.imageban.ru/v1/album/list";
+            var url = BaseUrl + "/album/list";
             using var request = new HttpRequestMessage(HttpMethod.Get, url);
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", secretKey);
 
@@ -441,7 +442,7 @@ public class ApiClient
     {
         try
         {
-            var url = $"https://api.imageban.ru/v1/album";
+            var url = $"{BaseUrl}/album";
             using var request = new HttpRequestMessage(HttpMethod.Post, url);
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", secretKey);
 
@@ -511,7 +512,7 @@ public class ApiClient
     {
         try
         {
-            var url = "https://api.imageban.ru/v1/album/" + albumId;
+            var url = BaseUrl + "/album/" + albumId;
             using var request = new HttpRequestMessage(HttpMethod.Put, url);
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", secretKey);
 
@@ -578,7 +579,7 @@ public class ApiClient
     {
         try
         {
-            var url = "https://api.imageban.ru/v1/album/" + albumId;
+            var url = BaseUrl + "/album/" + albumId;
             using var request = new HttpRequestMessage(HttpMethod.Delete, url);
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", secretKey);
 
@@ -730,7 +731,7 @@ public class ApiClient
     {
         try
         {
-            var url = "https://api.imageban.ru/v1/account/me/" + resource + "/count";
+            var url = BaseUrl + "/account/me/" + resource + "/count";
             using var request = new HttpRequestMessage(HttpMethod.Get, url);
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", secretKey);
 
@@ -769,7 +770,7 @@ public class ApiClient
     {
         try
         {
-            var url = "https://api.imageban.ru/v1/album/" + albumId;
+            var url = BaseUrl + "/album/" + albumId;
             using var request = new HttpRequestMessage(HttpMethod.Put, url);
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", secretKey);
 
@@ -814,7 +815,7 @@ public class ApiClient
     {
         try
         {
-            var url = "https://api.imageban.ru/v1/album/" + albumId + "/delete_images";
+            var url = BaseUrl + "/album/" + albumId + "/delete_images";
             using var request = new HttpRequestMessage(HttpMethod.Post, url);
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", secretKey);
 
@@ -858,7 +859,7 @@ public class ApiClient
     {
         try
         {
-            var url = "https://api.imageban.ru/v1/image/delete/" + imageId;
+            var url = BaseUrl + "/image/delete/" + imageId;
             using var request = new HttpRequestMessage(HttpMethod.Delete, url);
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", secretKey);
 
