@@ -16,6 +16,19 @@ namespace ImageBanUploader.Views
         public string DisplayText => Page?.ToString(CultureInfo.InvariantCulture) ?? "…";
         public bool IsPage => Page.HasValue;
         public bool IsEllipsis => !Page.HasValue;
+
+        /// <summary>Первая и последняя страницы, текущая с соседними, многоточия в промежутках.</summary>
+        public static List<PageNumberItem> ForPages(int current, int total)
+        {
+            var items = new List<PageNumberItem>();
+            foreach (var page in new[] { 1, current - 1, current, current + 1, total }.Where(p => p >= 1 && p <= total).Distinct().Order())
+            {
+                if (items.Count > 0 && page - items[^1].Page > 1)
+                    items.Add(new PageNumberItem(null, false));
+                items.Add(new PageNumberItem(page, page == current));
+            }
+            return items;
+        }
     }
 
     /// <summary>

@@ -1056,7 +1056,7 @@ namespace ImageBanUploader.Views
             return item;
         }
 
-        private static BitmapImage? CreateLocalThumbnail(string path)
+        internal static BitmapImage? CreateLocalThumbnail(string path)
         {
             try
             {
