@@ -5,6 +5,7 @@
 // (--keys: the Secret Keys it accepts, "key=display name" separated by ';'; or the environment variable IMAGEBAN_STUB_KEYS).
 // The program then talks to it with IMAGEBAN_API_URL=http://127.0.0.1:5080/v1.
 using System.Globalization;
+using System.Net;
 using Microsoft.AspNetCore.StaticFiles;
 
 ImageBanApi.StandIn.Build(args).Run();
@@ -232,6 +233,18 @@ namespace ImageBanApi
             {
                 lock (sync)
                     return files.Values.FirstOrDefault(i => i.Id == id) is { } image ? Results.Redirect("/i/" + image.FileName) : Results.NotFound();
+            });
+            // The album's page (its publication link): the album's images.
+            app.MapGet("/a/{id}", (HttpRequest req, string id) =>
+            {
+                lock (sync)
+                {
+                    var owner = accounts.Values.FirstOrDefault(a => FindAlbum(a, id) != null);
+                    if (owner == null)
+                        return Results.NotFound();
+                    var images = owner.Images.Where(i => i.AlbumId == id).Select(i => $"<a href=\"/i/{i.FileName}\"><img src=\"/thumbs/{i.FileName}\" alt=\"{WebUtility.HtmlEncode(i.DisplayName)}\"></a>");
+                    return Results.Content($"<html><body><h1>{WebUtility.HtmlEncode(FindAlbum(owner, id)!.Name)}</h1>{string.Concat(images)}</body></html>", "text/html; charset=utf-8");
+                }
             });
             return app;
         }
