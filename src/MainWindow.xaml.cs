@@ -77,9 +77,7 @@ namespace ImageBanUploader
         /// <summary>Показывает окно (при необходимости — на вкладке tab); без сохранённого ключа сначала просит войти.</summary>
         public void RequestShow(TabItem? tab)
         {
-            if (string.IsNullOrEmpty(AppConfig.Instance.SecretKey))
-                new AuthWindow { Owner = this }.ShowDialog();
-
+            RequireSecretKey();
             Show();
             if (WindowState == WindowState.Minimized)
                 WindowState = WindowState.Normal;

@@ -13,7 +13,6 @@ public partial class MyAlbumsView : UserControl
 {
     private readonly string _secretKey;
     private int _page = 1;
-    private int _totalPages = 1;
     private List<AlbumItemViewModel> _items = new();
 
     /// <summary>Пользователь открыл альбом, чтобы посмотреть его изображения.</summary>
@@ -39,19 +38,17 @@ public partial class MyAlbumsView : UserControl
             return;
         }
 
-        _totalPages = Math.Max(1, (total + perPage - 1) / perPage);
-        if (page > _totalPages)
+        var totalPages = Math.Max(1, (total + perPage - 1) / perPage);
+        if (page > totalPages)
         {
-            await LoadPageAsync(_totalPages);
+            await LoadPageAsync(totalPages);
             return;
         }
 
         _page = page;
         _items = albums!.Select(a => new AlbumItemViewModel(a)).ToList();
         AlbumsList.ItemsSource = _items;
-        PagesList.ItemsSource = PageNumberItem.ForPages(_page, _totalPages);
-        PrevPageButton.IsEnabled = _page > 1;
-        NextPageButton.IsEnabled = _page < _totalPages;
+        Pager.Show(_page, totalPages);
         ShowStatus(_items.Count == 0 ? "Альбомов пока нет." : null);
 
         var (count, _) = await ServiceLocator.ApiClient.GetAlbumsCountAsync(_secretKey);
@@ -65,15 +62,7 @@ public partial class MyAlbumsView : UserControl
         StatusText.Visibility = text == null ? Visibility.Collapsed : Visibility.Visible;
     }
 
-    private void PrevPageButton_Click(object sender, RoutedEventArgs e) => _ = LoadPageAsync(_page - 1);
-
-    private void NextPageButton_Click(object sender, RoutedEventArgs e) => _ = LoadPageAsync(_page + 1);
-
-    private void PageButton_Click(object sender, RoutedEventArgs e)
-    {
-        if (sender is FrameworkElement { DataContext: PageNumberItem { Page: int page } })
-            _ = LoadPageAsync(page);
-    }
+    private void Pager_PageRequested(object sender, int page) => _ = LoadPageAsync(page);
 
     private AlbumItemViewModel? SelectedAlbum()
     {

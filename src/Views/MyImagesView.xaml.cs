@@ -15,7 +15,6 @@ public partial class MyImagesView : UserControl
     private readonly string _secretKey;
     private readonly string? _filterAlbumId;
     private int _page = 1;
-    private int _totalPages = 1;
     private List<ImageItemViewModel> _items = new();
 
     public MyImagesView(string secretKey, string? filterAlbumId = null, string? filterAlbumName = null)
@@ -40,20 +39,18 @@ public partial class MyImagesView : UserControl
             return;
         }
 
-        _totalPages = Math.Max(1, (total + perPage - 1) / perPage);
-        if (page > _totalPages)
+        var totalPages = Math.Max(1, (total + perPage - 1) / perPage);
+        if (page > totalPages)
         {
             // После удаления последняя страница могла опустеть.
-            await LoadPageAsync(_totalPages);
+            await LoadPageAsync(totalPages);
             return;
         }
 
         _page = page;
         _items = images!.Select(i => new ImageItemViewModel(i)).ToList();
         ImagesList.ItemsSource = _items;
-        PagesList.ItemsSource = PageNumberItem.ForPages(_page, _totalPages);
-        PrevPageButton.IsEnabled = _page > 1;
-        NextPageButton.IsEnabled = _page < _totalPages;
+        Pager.Show(_page, totalPages);
         ShowStatus(_items.Count == 0 ? "Изображений пока нет." : null);
         foreach (var item in _items)
             _ = LoadThumbnailAsync(item);
@@ -106,15 +103,7 @@ public partial class MyImagesView : UserControl
         }
     }
 
-    private void PrevPageButton_Click(object sender, RoutedEventArgs e) => _ = LoadPageAsync(_page - 1);
-
-    private void NextPageButton_Click(object sender, RoutedEventArgs e) => _ = LoadPageAsync(_page + 1);
-
-    private void PageButton_Click(object sender, RoutedEventArgs e)
-    {
-        if (sender is FrameworkElement { DataContext: PageNumberItem { Page: int page } })
-            _ = LoadPageAsync(page);
-    }
+    private void Pager_PageRequested(object sender, int page) => _ = LoadPageAsync(page);
 
     private void CodesButton_Click(object sender, RoutedEventArgs e)
     {
