@@ -1008,7 +1008,7 @@ public class ApiClient
         try
         {
             var json = JObject.Parse(content);
-            return json["error"]?["message"]?.Value<string>()
+            return (json["error"] as JObject)?["message"]?.Value<string>()
                 ?? json["error"]?.Value<string>()
                 ?? json["message"]?.Value<string>();
         }

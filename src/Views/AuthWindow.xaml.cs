@@ -20,7 +20,7 @@ namespace ImageBanUploader.Views
 
         private void SecretKeyBox_KeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.Enter)
+            if (e.Key == Key.Enter && LoginButton.IsEnabled)
                 _ = TryLoginAsync();
         }
 

@@ -926,9 +926,9 @@ namespace ImageBanUploader.Views
                     MessageBox.Show(this, "Не удалось сохранить файл: " + ex.Message, "ImageBan Uploader", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
                 }
-            }
 
-            CloseEditor();
+                CloseEditor();
+            }
         }
 
         private async void UploadButton_Click(object sender, RoutedEventArgs e)
