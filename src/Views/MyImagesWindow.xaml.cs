@@ -80,7 +80,7 @@ namespace ImageBanUploader.Views
         }
 
         /// <summary>
-        /// Псевдоним для отображения миниатюры (используется в BBCodeGenerator)
+        /// Псевдоним ThumbnailImage для отображения миниатюры
         /// </summary>
         public BitmapImage? Thumbnail => ThumbnailImage;
 
@@ -116,13 +116,13 @@ namespace ImageBanUploader.Views
         public string? HtmlInline { get; private set; }
         public string? MdPreview { get; private set; }
         public string? MdInline { get; private set; }
-        /// <summary>Короткая ссылка для внешних агентов (ShortLink из ответа API).</summary>
+        /// <summary>Короткая ссылка (ShortLink из ответа API).</summary>
         public string? ShortLink { get; private set; }
 
-        /// <summary>Прямой URL изображения для кнопки «Открыть внешним агентом» (Link из ответа API).</summary>
+        /// <summary>Прямой URL изображения (Link из ответа API).</summary>
         public string? DirectLink { get; private set; }
 
-        /// <summary>Видео — кроме кодов превью видны только Открыть внешним агентом и Копировать.</summary>
+        /// <summary>Видео — кроме кодов превью видны только короткая ссылка и ссылка на страницу.</summary>
         public bool IsVideo { get; private set; }
         public Visibility ImageOnlyCodesVisibility => IsVideo ? Visibility.Collapsed : Visibility.Visible;
 
@@ -172,7 +172,7 @@ namespace ImageBanUploader.Views
     }
 
     /// <summary>
-    /// Окно «Мои изображения» (версия для .NET 10).
+    /// Окно «Мои изображения».
     /// Содержимое — единый UI из MyImagesView, который также используется как вкладка в MainWindow.
     /// </summary>
     public partial class MyImagesWindow : Window

@@ -1039,7 +1039,7 @@ namespace ImageBanUploader.Views
             string thumbUrl = $"https://{image.Server}/thumbs/{thumbDatePath}/{image.ServerFileName}";
             string directUrl = image.Link;
 
-            var item = new SelectedFileItem(localFilePath, "")
+            return new SelectedFileItem(localFilePath, "")
             {
                 ShowLink = showUrl,
                 BbCodePreview = $"[URL={showUrl}][IMG]{thumbUrl}[/IMG][/URL]",
@@ -1052,8 +1052,6 @@ namespace ImageBanUploader.Views
                 DirectLink = directUrl,
                 Thumbnail = CreateLocalThumbnail(localFilePath)
             };
-
-            return item;
         }
 
         internal static BitmapImage? CreateLocalThumbnail(string path)
